@@ -180,7 +180,7 @@ public sealed class UninstallService
     /// </summary>
     public static bool IsStillRegistered(InstalledApp app)
     {
-        if (app.Kind != InstalledAppKind.Registry || string.IsNullOrWhiteSpace(app.RegistryPath))
+        if (app.Kind != InstalledAppKind.Classic || string.IsNullOrWhiteSpace(app.RegistryPath))
         {
             return false;
         }
