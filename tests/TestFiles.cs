@@ -1,0 +1,22 @@
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SELVEZO.CleanUninstaller.Tests;
+
+/// <summary>
+/// A temp folder per test and executable shell scripts in it; the tests change PATH and write
+/// under the user's folders, so they run one at a time.
+/// </summary>
+public sealed class TestFiles : IDisposable
+{
+    public string Root { get; } = Directory.CreateTempSubdirectory("selvezo-test-").FullName;
+
+    public string Script(string name, string body)
+    {
+        var path = Path.Combine(Root, name);
+        File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return path;
+    }
+
+    public void Dispose() => Directory.Delete(Root, recursive: true);
+}
