@@ -9,17 +9,10 @@ namespace SELVEZO.CleanUninstaller.Tests;
 public sealed class StoreAppTests : IDisposable
 {
     private readonly TestFiles _files = new();
-    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
 
-    public StoreAppTests() => Environment.SetEnvironmentVariable("PATH", _files.Root + ":" + _path);
+    public void Dispose() => _files.Dispose();
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("PATH", _path);
-        _files.Dispose();
-    }
-
-    private void FakePowerShell(string json) => _files.Script("powershell.exe", $"cat <<'JSON'\n{json}\nJSON");
+    private void FakePowerShell(string json) => _files.Tool("powershell.exe", $"cat <<'JSON'\n{json}\nJSON");
 
     [Fact]
     public async Task GetUserApps_SkipsWindowsFamilyAndPrefersManifestNames()
@@ -65,7 +58,7 @@ public sealed class StoreAppTests : IDisposable
     public async Task StoreUninstall_RemovesThePackageAndReportsErrors(int exitCode, bool success, string message)
     {
         var log = Path.Combine(_files.Root, "args.txt");
-        _files.Script("powershell.exe", $"echo \"$@\" > \"{log}\"\necho 'Remove-AppxPackage : Deployment failed' >&2\nexit {exitCode}");
+        _files.Tool("powershell.exe", $"echo \"$@\" > \"{log}\"\necho 'Remove-AppxPackage : Deployment failed' >&2\nexit {exitCode}");
         var app = new InstalledApp { DisplayName = "Notes", Kind = InstalledAppKind.Store, PackageFullName = "A.Notes_1_x64__z" };
 
         var result = await new UninstallService().UninstallAsync(app);

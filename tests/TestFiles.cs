@@ -8,7 +8,18 @@ namespace SELVEZO.CleanUninstaller.Tests;
 /// </summary>
 public sealed class TestFiles : IDisposable
 {
+    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
+
     public string Root { get; } = Directory.CreateTempSubdirectory("selvezo-test-").FullName;
+
+    /// <summary>
+    /// A script under a Windows tool's name, found first on PATH.
+    /// </summary>
+    public void Tool(string name, string body)
+    {
+        Script(name, body);
+        Environment.SetEnvironmentVariable("PATH", Root + Path.PathSeparator + _path);
+    }
 
     public string Script(string name, string body)
     {
@@ -18,5 +29,9 @@ public sealed class TestFiles : IDisposable
         return path;
     }
 
-    public void Dispose() => Directory.Delete(Root, recursive: true);
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("PATH", _path);
+        Directory.Delete(Root, recursive: true);
+    }
 }

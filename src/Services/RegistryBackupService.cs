@@ -1,5 +1,4 @@
-using System.Diagnostics;
-using System.Text;
+using SELVEZO.CleanUninstaller.Utils;
 
 namespace SELVEZO.CleanUninstaller.Services;
 
@@ -18,30 +17,11 @@ public sealed class RegistryBackupService
         {
             Directory.CreateDirectory(backupDirectory);
             var file = Path.Combine(backupDirectory, $"registry-{index}.reg");
-            var psi = new ProcessStartInfo("reg.exe")
-            {
-                RedirectStandardError = true,
-                StandardErrorEncoding = Encoding.UTF8,
-                UseShellExecute = false,
-                CreateNoWindow = true
-            };
-            psi.ArgumentList.Add("export");
-            psi.ArgumentList.Add(keyPath);
-            psi.ArgumentList.Add(file);
-            psi.ArgumentList.Add("/y");
-            using var p = Process.Start(psi);
-            if (p is null)
-            {
-                return (false, "Không thể chạy reg.exe.");
-            }
-
-            var errorTask = p.StandardError.ReadToEndAsync();
-            await p.WaitForExitAsync(cancellationToken);
-            var error = await errorTask;
+            var (exitCode, error) = await ProcessRunner.RunAsync("reg.exe", ["export", keyPath, file, "/y"], cancellationToken);
             // The export counts only when reg.exe succeeded and the file is really there.
-            return p.ExitCode == 0 && File.Exists(file)
+            return exitCode == 0 && File.Exists(file)
                 ? (true, file)
-                : (false, string.IsNullOrWhiteSpace(error) ? $"reg.exe export trả mã {p.ExitCode}." : error.Trim());
+                : (false, string.IsNullOrWhiteSpace(error) ? $"reg.exe export trả mã {exitCode}." : error);
         }
         catch (Exception ex)
         {

@@ -1,5 +1,4 @@
-using System.Diagnostics;
-using System.Text;
+using SELVEZO.CleanUninstaller.Utils;
 
 namespace SELVEZO.CleanUninstaller.Services;
 
@@ -14,32 +13,17 @@ public sealed class RestorePointService
     {
         try
         {
-            var psi = new ProcessStartInfo("powershell.exe")
-            {
-                RedirectStandardError = true,
-                StandardErrorEncoding = Encoding.UTF8,
-                UseShellExecute = false,
-                CreateNoWindow = true
-            };
-            psi.ArgumentList.Add("-NoProfile");
-            psi.ArgumentList.Add("-NonInteractive");
-            psi.ArgumentList.Add("-Command");
             // Single quotes are doubled so the app name stays one PowerShell string literal.
-            psi.ArgumentList.Add(
-                $"Checkpoint-Computer -Description 'SELVEZO - gỡ {appName.Replace("'", "''")}' " +
-                "-RestorePointType APPLICATION_UNINSTALL -ErrorAction Stop");
-            using var p = Process.Start(psi);
-            if (p is null)
-            {
-                return new RestorePointResult(false, "Không thể chạy PowerShell.");
-            }
-
-            var errorTask = p.StandardError.ReadToEndAsync();
-            await p.WaitForExitAsync(cancellationToken);
-            var error = await errorTask;
-            return p.ExitCode == 0
+            var (exitCode, error) = await ProcessRunner.RunAsync("powershell.exe",
+            [
+                "-NoProfile",
+                "-NonInteractive",
+                "-Command",
+                $"Checkpoint-Computer -Description 'SELVEZO - {appName.Replace("'", "''")}' -RestorePointType APPLICATION_UNINSTALL -ErrorAction Stop"
+            ], cancellationToken);
+            return exitCode == 0
                 ? new RestorePointResult(true, "Đã tạo điểm khôi phục hệ thống.")
-                : new RestorePointResult(false, error.Trim());
+                : new RestorePointResult(false, error);
         }
         catch (Exception ex)
         {
