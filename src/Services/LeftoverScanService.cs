@@ -75,7 +75,7 @@ public sealed class LeftoverScanService(SystemProtectionService protection)
             return result;
         }
 
-        var names = Names(app);
+        var names = Names(app, location);
         var publishers = Publishers(app);
         var roots = Resolve(DataRoots);
         foreach (var root in roots)
@@ -157,12 +157,12 @@ public sealed class LeftoverScanService(SystemProtectionService protection)
     /// The install folder's name, DisplayName, and DisplayName cut before its first later word
     /// that starts with a digit or "(": "7-Zip 23.01 (x64)" also gives "7-Zip".
     /// </summary>
-    private static List<string> Names(InstalledApp app)
+    private static List<string> Names(InstalledApp app, string location)
     {
         var words = app.DisplayName.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var cut = words.Length > 1 ? Array.FindIndex(words, 1, w => char.IsDigit(w[0]) || w[0] == '(') : -1;
         return Usable(
-            Path.GetFileName(Path.TrimEndingDirectorySeparator(app.InstallLocation.Trim().Trim('"'))),
+            Path.GetFileName(Path.TrimEndingDirectorySeparator(location)),
             app.DisplayName,
             cut > 0 ? string.Join(' ', words[..cut]) : string.Empty);
     }
