@@ -55,6 +55,8 @@ public sealed class RulesTests
     [InlineData(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Contoso", true)]
     [InlineData(@"HKEY_CURRENT_USER\SOFTWARE\Classes\Contoso", true)]
     [InlineData(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true)]
+    [InlineData(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows", true)]
+    [InlineData(@"HKCU\SOFTWARE\Microsoft\Windows NT\", true)]
     [InlineData(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Contoso", false)]
     [InlineData(@"HKCU\SOFTWARE\Contoso\", false)]
     [InlineData(@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Contoso", false)]

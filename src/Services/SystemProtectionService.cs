@@ -223,7 +223,7 @@ public sealed class SystemProtectionService
         }
 
         if (new[] { @"\Classes\", @"\Policies\", @"\Microsoft\Windows\", @"\Microsoft\Windows NT\" }
-                .Any(x => p.Contains(x, StringComparison.OrdinalIgnoreCase)))
+                .Any(x => (p + "\\").Contains(x, StringComparison.OrdinalIgnoreCase)))
         {
             return true;
         }

@@ -91,6 +91,11 @@ public sealed class UninstallService
         {
             return new UninstallResult(false, false, 1223, "Đã hủy yêu cầu quyền chạy trình gỡ cài đặt.") { Cancelled = true };
         }
+        catch (OperationCanceledException)
+        {
+            // The wait stopped, but the started process goes on.
+            return new UninstallResult(true, false, null, "Đã ngừng chờ; quá trình gỡ vẫn đang chạy.") { Cancelled = true };
+        }
         catch (Exception ex)
         {
             return new UninstallResult(false, false, null, ex.Message);
@@ -255,6 +260,11 @@ public sealed class UninstallService
                 process.ExitCode == 0,
                 process.ExitCode,
                 process.ExitCode == 0 ? "Đã gỡ ứng dụng Store." : error.Trim());
+        }
+        catch (OperationCanceledException)
+        {
+            // The wait stopped, but the started process goes on.
+            return new UninstallResult(true, false, null, "Đã ngừng chờ; quá trình gỡ vẫn đang chạy.") { Cancelled = true };
         }
         catch (Exception ex)
         {
