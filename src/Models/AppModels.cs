@@ -100,10 +100,9 @@ public sealed class InstalledApp : INotifyPropertyChanged
     {
         get
         {
-            string source = DisplayName;
             // The first letter or digit wins, so "7-Zip" gives "7" and " (beta) Tool" gives "B";
             // an empty name or one with only symbols gives "?".
-            foreach (char character in source)
+            foreach (char character in DisplayName)
             {
                 if (char.IsLetterOrDigit(character))
                     return char.ToUpperInvariant(character).ToString();
