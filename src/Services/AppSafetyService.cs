@@ -76,10 +76,8 @@ public sealed class AppSafetyService
     /// </summary>
     public AppSafetyAssessment Assess(InstalledApp app)
     {
-        var name = app.DisplayName.Trim();
-        var publisher = app.Publisher.Trim();
-        var nameL = name.ToLowerInvariant();
-        var publisherL = publisher.ToLowerInvariant();
+        var nameL = app.DisplayName.Trim().ToLowerInvariant();
+        var publisherL = app.Publisher.Trim().ToLowerInvariant();
 
         // SystemComponentHint is checked before any name test, so a renamed or blank-named system
         // component is still locked.
@@ -100,7 +98,7 @@ public sealed class AppSafetyService
         if (ProtectedNameTokens.Any(t => nameL.Contains(t)))
         {
             return new AppSafetyAssessment(AppSafetyLevel.Protected,
-                $"Tên ứng dụng khớp với thành phần Windows/runtime nền quan trọng. SELVEZO khóa thao tác xóa.");
+                "Tên ứng dụng khớp với thành phần Windows/runtime nền quan trọng. SELVEZO khóa thao tác xóa.");
         }
 
         // A Microsoft publisher alone does not protect an app. The name must also begin like a
@@ -155,9 +153,9 @@ public sealed class AppSafetyService
     /// </summary>
     public void Apply(InstalledApp app)
     {
-        var a = Assess(app);
-        app.SafetyLevel = a.Level;
-        app.SafetyReason = a.Reason;
+        var assessment = Assess(app);
+        app.SafetyLevel = assessment.Level;
+        app.SafetyReason = assessment.Reason;
         app.BuiltInOrOemHint = IsBuiltInOrOem(app);
     }
 
